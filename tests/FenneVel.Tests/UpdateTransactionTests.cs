@@ -1,61 +1,103 @@
 using System.IO.Compression;
 using System.Text.Json;
-using FenneVel.Deployment;
 using FenneVel.Setup;
 
 namespace FenneVel.Tests;
 
-public sealed class UpdateTransactionTests : IDisposable
+public sealed class UpdateTransactionTests : TempFolder
 {
-    readonly string root = Directory.CreateTempSubdirectory("fennevel-").FullName;
-
-    public void Dispose() => Directory.Delete(root, true);
-
-    static ZipArchive Package(params (string Name, string Text)[] entries)
+    static ZipArchive Package(params string[] names)
     {
         var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
-            foreach (var (name, text) in entries)
-                using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(text);
+            foreach (var name in names) zip.CreateEntry(name);
         stream.Position = 0;
         return new ZipArchive(stream);
     }
 
-    // Installs as the installer does: the package's program files and a manifest that lists them.
-    static Action Install(string target, ZipArchive archive) => () =>
+    // Installs as the installer does: the program files, then the manifest that lists them.
+    Action Install(string version, params string[] files) => () =>
     {
-        var files = archive.Entries.Where(e => e.Name != "" && !ApplicationData.IsDataFile(e.FullName)).ToArray();
-        foreach (var entry in files)
-        {
-            var path = Path.Combine(target, entry.FullName);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            entry.ExtractToFile(path, true);
-        }
-        File.WriteAllText(Path.Combine(target, "installation-manifest.json"),
-            JsonSerializer.Serialize(new { Files = files.Select(e => e.FullName) }));
+        foreach (var file in files) Write(file, version);
+        Write("installation-manifest.json", JsonSerializer.Serialize(new { Files = files }));
     };
 
-    void Write(string relative, string text)
+    void InstallFirst()
     {
-        var path = Path.Combine(root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
+        using var package = Package("FenneVel.exe", "lib/old.dll");
+        UpdateTransaction.Apply(root, package, Install("v1", "FenneVel.exe", "lib/old.dll"));
     }
 
-    string Read(string relative) => File.ReadAllText(Path.Combine(root, relative));
+    void AssertNoTransactionLeft()
+    {
+        Assert.False(Exists(".update-state.json"));
+        Assert.False(Exists(".update-next"));
+        Assert.False(Exists(".update-previous"));
+    }
 
     [Fact]
-    public void Apply_ReplacesProgramFilesAndLeavesDataFiles()
+    public void Apply_ReplacesProgramFilesRemovesDroppedOnesAndLeavesDataFiles()
     {
-        using (var first = Package(("FenneVel.exe", "v1"), ("lib/old.dll", "old")))
-            UpdateTransaction.Apply(root, first, Install(root, first));
+        InstallFirst();
         Write("data/preferences.json", "mine");
-        using var second = Package(("FenneVel.exe", "v2"), ("data/preferences.json", "theirs"));
+        using var package = Package("FenneVel.exe", "data/preferences.json");
 
-        UpdateTransaction.Apply(root, second, Install(root, second));
+        UpdateTransaction.Apply(root, package, Install("v2", "FenneVel.exe"));
 
         Assert.Equal("v2", Read("FenneVel.exe"));
-        Assert.False(File.Exists(Path.Combine(root, "lib/old.dll")));
+        Assert.False(Exists("lib/old.dll"));
         Assert.Equal("mine", Read("data/preferences.json"));
+        AssertNoTransactionLeft();
+    }
+
+    [Fact]
+    public void Apply_WhenInstallThrows_RestoresTheOldFilesAndRethrows()
+    {
+        InstallFirst();
+        using var package = Package("FenneVel.exe", "lib/new.dll");
+
+        Assert.Throws<IOException>(() => UpdateTransaction.Apply(root, package, () =>
+        {
+            Write("FenneVel.exe", "v2");
+            Write("lib/new.dll", "v2");
+            throw new IOException("磁盘已满");
+        }));
+
+        Assert.Equal("v1", Read("FenneVel.exe"));
+        Assert.Equal("v1", Read("lib/old.dll"));
+        Assert.False(Exists("lib/new.dll"));
+        AssertNoTransactionLeft();
+        // The installation that stands again is readied: its data folder is prepared.
+        Assert.True(Exists("data"));
+    }
+
+    [Fact]
+    public void Apply_RefusesAnEntryThatLeavesTheFolderBeforeAnyFileMoves()
+    {
+        InstallFirst();
+        using var package = Package("FenneVel.exe", "../escape.dll");
+        var installed = false;
+
+        Assert.Throws<InvalidDataException>(() => UpdateTransaction.Apply(root, package, () => installed = true));
+
+        Assert.False(installed);
+        Assert.Equal("v1", Read("FenneVel.exe"));
+        Assert.Equal("v1", Read("lib/old.dll"));
+        AssertNoTransactionLeft();
+    }
+
+    [Fact]
+    public void Recover_FinishesAnInterruptedInstallByRestoringTheBackup()
+    {
+        Write("FenneVel.exe", "v2");
+        Write("lib/new.dll", "v2");
+        Write(".update-previous/FenneVel.exe", "v1");
+        Write(".update-state.json", """{"Phase":"installing","NewFiles":["FenneVel.exe","lib/new.dll"]}""");
+
+        UpdateTransaction.Recover(root);
+
+        Assert.Equal("v1", Read("FenneVel.exe"));
+        Assert.False(Exists("lib/new.dll"));
+        AssertNoTransactionLeft();
     }
 }
