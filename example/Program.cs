@@ -54,7 +54,7 @@ catch (Exception error)
 }
 
 // Reports on the downloading thread, so the lines come in order.
-sealed class ConsoleProgress : IProgress<ArtifactDownload.Progress>
+internal sealed class ConsoleProgress : IProgress<ArtifactDownload.Progress>
 {
     public void Report(ArtifactDownload.Progress value) => Console.Write("\r" + value);
 }
