@@ -4,7 +4,7 @@ using System.Net.Http.Headers;
 namespace FenneVel.Tests;
 
 // Serves byte arrays by path as a download server does, answering Range requests with 206 or 416.
-sealed class FakeServer : HttpMessageHandler
+internal sealed class FakeServer : HttpMessageHandler
 {
     internal readonly Dictionary<string, byte[]> Files = [];
     internal readonly List<RangeHeaderValue?> Ranges = [];
