@@ -328,6 +328,8 @@ internal static class MarkdownView
         // The opening width is capped at 3. With "****x****", three stars open and the fourth is
         // parsed as content.
         int width = available >= 3 ? 3 : available == 2 ? 2 : 1;
+        // A marker followed by white space, as in "2 * 3 * 4", opens nothing.
+        if (start + width < text.Length && char.IsWhiteSpace(text[start + width])) return false;
         int end = FindClosing(text, start + width, marker, width);
         if (end < 0) return false;
         Flush(pending, target);
@@ -358,9 +360,16 @@ internal static class MarkdownView
 
     private static bool TryLink(string text, int start, StringBuilder pending, InlineCollection target, ref int next)
     {
-        // The label runs up to the first "](" and the address ends at the first ')'.
-        int separator = text.IndexOf("](", start + 1, StringComparison.Ordinal);
-        if (separator < 0) return false;
+        // The label runs up to the ']' that closes this bracket, skipping paired and escaped
+        // brackets, and a '(' must follow it. The address ends at the first ')'.
+        int separator = start + 1;
+        for (int depth = 0; separator < text.Length; separator++)
+        {
+            if (text[separator] == '\\') separator++;
+            else if (text[separator] == '[') depth++;
+            else if (text[separator] == ']' && depth-- == 0) break;
+        }
+        if (separator + 1 >= text.Length || text[separator + 1] != '(') return false;
         int close = text.IndexOf(')', separator + 2);
         if (close < 0) return false;
         string label = text[(start + 1)..separator];
