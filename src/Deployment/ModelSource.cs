@@ -1,5 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
 namespace FenneVel.Deployment;
 
 /// <summary>

@@ -1,13 +1,11 @@
 using System;
 using System.Linq;
 using System.IO;
-using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 
 namespace FenneVel.Deployment;
 
