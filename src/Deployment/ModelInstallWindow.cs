@@ -96,17 +96,17 @@ internal sealed class ModelInstallWindow : ModernWindow
 	{
 		// Captures the current token source because the modal choice below lets the download end
 		// or restart before the answer is acted on.
-		var source = download;
-		if (source is null || source.IsCancellationRequested || abandonRequested) return;
+		var attempt = download;
+		if (attempt is null || attempt.IsCancellationRequested || abandonRequested) return;
 		abandon.IsEnabled = false;
 		var choice = ModernUI.Choice(this, "放弃自动安装？", "放弃自动安装会删除已下载的部分模型，您可以手动安装模型。", ["放弃自动安装", "不要放弃"]);
 		// Acts only if the same download is still running; otherwise the answer belongs to a
 		// finished or replaced attempt.
-		if (closed || closeRequested || succeeded || !ReferenceEquals(download, source)) return;
+		if (closed || closeRequested || succeeded || !ReferenceEquals(download, attempt)) return;
 		if (choice == 0) {
 			abandonRequested = true;
 			status.Text = "正在停止自动安装并清理未完成的下载…";
-			source.Cancel();
+			attempt.Cancel();
 		}
 		else
 			RefreshDownloadAction();
