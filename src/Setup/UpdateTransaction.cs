@@ -90,7 +90,7 @@ internal static class UpdateTransaction
         {
             if (Directory.Exists(stage)) Clean(target, stage);
             Directory.CreateDirectory(stage);
-            foreach (var entry in archive.Entries.Where(e => !string.IsNullOrEmpty(e.Name) && !Preserved(e.FullName)))
+            foreach (var entry in fileEntries)
             {
                 var candidate = Resolve(stage, entry.FullName);
                 Directory.CreateDirectory(Path.GetDirectoryName(candidate)!);
